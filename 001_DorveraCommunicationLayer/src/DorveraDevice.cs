@@ -7,15 +7,6 @@ using HidSharp.Reports;
 using HidSharp.Reports.Input;
 
 namespace Dorvera.CommunicationLayer {
-    public delegate void ConnectedDelegate();
-    public delegate void DisConnectedDelegate();
-    public delegate void DataReceivedDelegate(byte[] data);
-    public delegate void ReportAvailableDelegate(TympHIDReport report);
-    public delegate void ConfigReportAvailableDelegate(HIDReportConfig report);
-    public delegate void CalibReportAvailableDelegate(HIDReportCaltab report);
-    public delegate void TeoaeReportAvailableDelegate(TeoaeHIDReport report);
-    public delegate void DpoaeReportAvailableDelegate(DpoaeHIDReport report);
-    public delegate void AudioReportAvailableDelegate(AudioHIDReport report);            
 
     public class DorveraDevice : DorveraDeviceBase, IDorveraDevice {
         public event ConnectedDelegate Connected;

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using HidSharp;
 
 namespace Dorvera.CommunicationLayer {
-    public delegate void PatientButtonStateChangedDelegate(bool buttonDown);
-    public delegate void PatientButtonAvailableChangedDelegate(bool buttonAvailable);
 
     public class SerialPatientResponseButton {
         public event PatientButtonStateChangedDelegate PatientButtonStateChanged;
