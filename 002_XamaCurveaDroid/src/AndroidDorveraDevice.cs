@@ -34,6 +34,9 @@ namespace XamaCurvea.Droid {
 
         public int Status => status;
 
+        // Android installs no drivers for a USB or Bluetooth device.
+        public bool IsInstallingDrivers => false;
+
         private int status = 0;
         public event DataReceivedDelegate DataReceived;
         public event DisConnectedDelegate DisConnected;
@@ -165,7 +168,7 @@ namespace XamaCurvea.Droid {
             return false;
         }
         public bool ConnectUSB() {
-            int VENDORID = 0x48b;
+            int VENDORID = 0x483;
             int PRODUCTID = 0xa2b4;
 
             UsbManager um;

@@ -1,0 +1,34 @@
+using Android.App;
+using Android.OS;
+using Curvea.Core.Printing;
+using Dorvera.CommunicationLayer;
+using PdfSharpCore.Fonts;
+using Xamarin.Forms;
+
+namespace XamaCurvea.Droid
+{
+    [Activity(Label = "XamaCurvea", MainLauncher = true)]
+    public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    {
+        private App app;
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            Forms.Init(this, savedInstanceState);
+            PlatformSpecificDevice.Device = new AndroidDorveraDevice();
+            // PdfSharpCore refuses a second resolver once fonts were used.
+            if (GlobalFontSettings.FontResolver == null)
+                GlobalFontSettings.FontResolver = new AssetFontResolver(Assets);
+            DependencyService.Register<IReportViewer, AndroidPDFLauncher>();
+            app = new App();
+            LoadApplication(app);
+        }
+
+        protected override void OnDestroy()
+        {
+            ((MainPage)app.MainPage).HandleForcedExit();
+            base.OnDestroy();
+        }
+    }
+}
