@@ -17,8 +17,9 @@ namespace XamaCurvea.Droid
             base.OnCreate(savedInstanceState);
             Forms.Init(this, savedInstanceState);
             PlatformSpecificDevice.Device = new AndroidDorveraDevice();
-            // PdfSharpCore refuses a second resolver once fonts were used.
-            if (GlobalFontSettings.FontResolver == null)
+            // PdfSharpCore starts with a resolver of the system's fonts and refuses another one once
+            // fonts were used, so the assets' resolver is set only while it is not set yet.
+            if (!(GlobalFontSettings.FontResolver is AssetFontResolver))
                 GlobalFontSettings.FontResolver = new AssetFontResolver(Assets);
             DependencyService.Register<IReportViewer, AndroidPDFLauncher>();
             app = new App();

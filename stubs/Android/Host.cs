@@ -97,6 +97,8 @@ public class Host
 
     private Host(string transport)
     {
+        // The app's personal folder always exists on Android.
+        Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
         OverBluetooth = transport == "bluetooth";
         Tymp = transport == "none" ? null : new Tymp();
         var launcher = typeof(Host).Assembly.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);

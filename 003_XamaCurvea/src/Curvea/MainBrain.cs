@@ -385,7 +385,7 @@ namespace Curvea
                     Line(earNames[i], bold);
                     Line(ears[i].TympResult, font);
                     DrawTympanogram(gfx, ears[i].Tympanogram.Points, new XRect(50, y, 300, 120));
-                    y += 135;
+                    y += 145;
                     foreach (var reflex in ears[i].Reflexes)
                         Line("Reflex " + reflex, font);
                 }
