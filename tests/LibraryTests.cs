@@ -79,7 +79,7 @@ namespace XamaCurvea.Tests
         }
     }
 
-    public class ReportTests
+    public class ReportParsingTests
     {
         static void Put(byte[] data, int offset, byte[] bytes) => Array.Copy(bytes, 0, data, offset, bytes.Length);
 

@@ -114,7 +114,8 @@ namespace NanoTymp
                         gain = BitConverter.ToInt16(p, 0) / 1000.0 / Admittance(now);
                         break;
                     case Commands.SET_NEXT_CAL_DATE:
-                        nextCalDate = Date16.FromDate16(BitConverter.ToUInt16(p, 0));
+                        // Builds up to 861 know only TYMP_STORE_CALTAB.
+                        if (build > 861) nextCalDate = Date16.FromDate16(BitConverter.ToUInt16(p, 0));
                         break;
                     case Commands.TYMP_STORE_CALTAB:
                         lastCalDate = Date16.FromDate16(BitConverter.ToUInt16(p, 0));
