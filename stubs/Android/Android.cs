@@ -78,7 +78,6 @@ namespace Android.Content
         public string Action { get; }
         public Android.Net.Uri Data { get; private set; }
         public string Type { get; private set; }
-        public ActivityFlags Flags { get; private set; }
 
         public Intent SetDataAndType(Android.Net.Uri data, string type)
         {
@@ -87,11 +86,7 @@ namespace Android.Content
             return this;
         }
 
-        public Intent SetFlags(ActivityFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
+        public Intent SetFlags(ActivityFlags flags) => this;
     }
 
     public class ActivityNotFoundException : Exception { }
@@ -173,8 +168,6 @@ namespace Java.Util
         private UUID(Guid value) { this.value = value; }
 
         public static UUID FromString(string text) => new UUID(Guid.Parse(text));
-
-        public override string ToString() => value.ToString();
     }
 }
 
