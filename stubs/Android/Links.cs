@@ -81,8 +81,8 @@ namespace Android.Hardware.Usb
         /// </summary>
         public int BulkTransfer(UsbEndpoint endpoint, byte[] buffer, int length, int timeout)
         {
-            if (tymp.Unplugged || !reports.TryTake(out var report, timeout))
-                return tymp.Unplugged ? -1 : 0;
+            if (tymp.Unplugged) return -1;
+            if (!reports.TryTake(out var report, timeout)) return 0;
             var count = Math.Min(length, report.Length);
             Array.Copy(report, buffer, count);
             return count;

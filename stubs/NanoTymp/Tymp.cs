@@ -44,7 +44,7 @@ namespace NanoTymp
         // What a test may set or read.
         public void ProbeInEar(double ecvMl = 1.00, double ytmMl = 0.70, double peakDaPa = -20) { lock (gate) { inEar = true; ecv = ecvMl; ytm = ytmMl; peakPressure = peakDaPa; } }
         public void ProbeInCavity(double volumeMl) { lock (gate) { inEar = false; cavity = volumeMl; } }
-        public double Gain { get { lock (gate) return gain; } set { lock (gate) gain = value; } }
+        public double Gain { set { lock (gate) gain = value; } }
         public DateTime LastCalDate { get { lock (gate) return lastCalDate; } }
         public DateTime NextCalDate { get { lock (gate) return nextCalDate; } set { lock (gate) nextCalDate = value; } }
         public uint Modules { set { lock (gate) modules = value; } }
