@@ -71,7 +71,7 @@ namespace XamaCurvea.Tests
     public class ScreenTests
     {
         [Fact]
-        public void StartScreenShowsVersionEarsProtocolsAndTabs() => App.Run("none", host =>
+        public void StartScreenShowsVersionEarsProtocolsAndTabsAndResumeKeepsTheSelections() => App.Run("none", host =>
         {
             var screen = host.Do("show");
             Assert.Contains("VersionLabel: \"Curvea 1.0.0 r" + SVNProps.svnrev + "\"", screen);
@@ -79,6 +79,13 @@ namespace XamaCurvea.Tests
             Assert.Contains("listProtocols: *Tymp 226 Hz, Tymp 1000 Hz", screen);
             Assert.Contains("SidebarTab: selected tab Test", screen);
             Assert.Contains("MainTab: selected tab Tympanogram", screen);
+
+            host.Do("pick lvEarSelection 1", "pick listProtocols 1", "tap tabReflex", "tap btnRFp");
+            screen = host.Do("resume");
+            Assert.Contains("lvEarSelection: Left ear, *Right ear", screen);
+            Assert.Contains("listProtocols: Tymp 226 Hz, *Tymp 1000 Hz", screen);
+            Assert.Contains("\"1 kHz 90 dB\"", screen);
+            Assert.DoesNotContain(host.Log, line => line.StartsWith("error"));
         });
 
         [Fact]
@@ -112,6 +119,7 @@ namespace XamaCurvea.Tests
             host.Ready();
             host.Tymp.Unplugged = true;
             host.Until("Device disconnected");
+            Assert.Equal("Pump not ready", App.Status(host.Do("tap tabCalibration", "tap tabTest")));
             host.Tymp.Unplugged = false;
             host.Until("Device connected");
             host.Ready();
@@ -195,6 +203,7 @@ namespace XamaCurvea.Tests
             {
                 Assert.Equal("No device connected", App.Status(host.Do("tap btnStart")));
                 Assert.Equal("No device connected", App.Status(host.Do("tap btnRPresent")));
+                Assert.Equal("No device connected", App.Status(host.Do("tap tabCalibration", "tap btnCalibrate")));
             });
             App.Run("usb", host =>
             {

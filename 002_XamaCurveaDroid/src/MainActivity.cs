@@ -26,6 +26,12 @@ namespace XamaCurvea.Droid
             LoadApplication(app);
         }
 
+        protected override void OnResume()
+        {
+            base.OnResume();
+            ((MainPage)app.MainPage).restoreListViewSelections();
+        }
+
         protected override void OnDestroy()
         {
             ((MainPage)app.MainPage).HandleForcedExit();

@@ -17,9 +17,13 @@ namespace Android.App
 
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) { }
 
+        protected virtual void OnResume() { }
+
         protected virtual void OnDestroy() { }
 
         internal void Create() => OnCreate(null);
+
+        internal void Resume() => OnResume();
 
         internal void Destroy() => OnDestroy();
     }

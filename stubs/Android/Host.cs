@@ -2,7 +2,7 @@
 // simulated nanoTymp (stubs/NanoTymp) on USB, on Bluetooth or not at all, and in place of the phone's
 // screen prints the page's visible views after each command that it reads, one a line:
 // tap NAME, pick NAME INDEX, type NAME TEXT, date NAME yyyy-MM-dd, probe ear, probe cavity ML,
-// wait SECONDS, show, quit.
+// wait SECONDS, resume, show, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -107,7 +107,11 @@ public class Host
             current.Value = this;
             Activity = (Activity)Activator.CreateInstance(launcher);
         });
-        Ui.Send(_ => Activity.Create(), null);
+        Ui.Send(_ =>
+        {
+            Activity.Create();
+            Activity.Resume();
+        }, null);
     }
 
     /// <summary>
@@ -160,6 +164,9 @@ public class Host
                     break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
+                    break;
+                case "resume":
+                    Ui.Send(_ => Activity.Resume(), null);
                     break;
                 case "probe":
                     if (words[1] == "ear") Tymp.ProbeInEar();

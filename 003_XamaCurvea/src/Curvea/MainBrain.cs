@@ -135,6 +135,7 @@ namespace Curvea
         private void Device_DisConnected()
         {
             step = Step.None;
+            pumpText = "Pump not ready";
             StatusText.val = "Device disconnected";
         }
 
@@ -342,6 +343,11 @@ namespace Curvea
 
         public void Calibrate()
         {
+            if (!device.IsDeviceConnected)
+            {
+                StatusText.val = "No device connected";
+                return;
+            }
             device.SendCommand(Commands.TYMP_ADJUST_CAL, BitConverter.GetBytes((short)CalibrationCavity));
             calibrationText = "Adjusted to 2 ml";
             StatusText.val = calibrationText;
