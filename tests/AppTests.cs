@@ -140,6 +140,20 @@ namespace XamaCurvea.Tests
         });
 
         [Fact]
+        public void QuitClosesASilentBluetoothLinkAtOnceAndForGood()
+        {
+            var host = Host.Start("bluetooth");
+            host.Ready();
+            host.Tymp.Unplugged = true;
+            var quit = DateTime.Now;
+            host.Quit();
+            Assert.InRange((DateTime.Now - quit).TotalSeconds, 0, 1);
+            host.Tymp.Unplugged = false;
+            Thread.Sleep(1500);
+            Assert.False(host.Tymp.LinkOpen);
+        }
+
+        [Fact]
         public void NextCalibrationDateIsWrittenBackOnce()
         {
             var nextYear = DateTime.Today.AddYears(1);

@@ -114,6 +114,10 @@ namespace XamaCurvea.Droid {
         public void Disconnect() {
             doRead = false;
             evokeEvents = false;
+            // A Bluetooth read waits until data comes or the socket closes, so the socket is
+            // closed before the reader is joined.
+            var btConnected = btSocket?.IsConnected ?? false;
+            if (btConnected) btSocket.Close();
             if (readerThread?.IsAlive ?? false) {
                 // Joining from the reader thread itself would deadlock, since the read loops call
                 // Disconnect on transport errors.
@@ -127,8 +131,7 @@ namespace XamaCurvea.Droid {
                 sc.Post(delegate (object o) {
                     if (DisConnected != null) DisConnected();
                 }, null);
-            } else if (btSocket?.IsConnected ?? false) {
-                btSocket.Close();
+            } else if (btConnected) {
                 sc.Post(delegate (object o) {
                     if (DisConnected != null) DisConnected();
                 }, null);
@@ -161,6 +164,7 @@ namespace XamaCurvea.Droid {
                         System.Console.WriteLine(">>>> done connect");
                         if (btSocket.IsConnected)
                             return true;
+                        btSocket.Close();
 
                     }
                 }
@@ -236,9 +240,9 @@ namespace XamaCurvea.Droid {
         // special case for nanotymp PDD
         public bool initPump() {
             evokeEvents = false; // dont pass events to outside world
+            status = 45054;
             SendCommand((byte)105);
             DateTime dt = DateTime.Now.AddSeconds(3);
-            status = 45054;
             while (status != 79 && DateTime.Now < dt) {
                 System.Threading.Thread.Sleep(1);
             }
@@ -266,6 +270,7 @@ namespace XamaCurvea.Droid {
                 }
 
                 deviceConnection.RequestWait();
+                rq.Close();
                 usbSemaphore.Release();
             }
             else if ((btSocket?.IsConnected??false))
@@ -293,15 +298,16 @@ namespace XamaCurvea.Droid {
                 int USB_REPORTSIZE = InputEndpoint.MaxPacketSize+1;
                 byte[] inputBytes = new byte[USB_REPORTSIZE];
                 usbSemaphore.WaitOne();
-                // Two-second timeout keeps the loop able to see doRead turning false; -1 is
-                // treated as a lost device.
+                // Two-second timeout keeps the loop able to see doRead turning false; a timeout
+                // also gives -1, so only a -1 that comes before it is treated as a lost device.
+                var transferStart = Environment.TickCount;
                 actualLength = deviceConnection.BulkTransfer(InputEndpoint, inputBytes, USB_REPORTSIZE, 2000);
                 usbSemaphore.Release();
 
                 if (actualLength == USB_REPORTSIZE) {
                     ParseHID(inputBytes);
                     System.Threading.Thread.Sleep(5);
-                } else if (actualLength == -1) {
+                } else if (actualLength == -1 && Environment.TickCount - transferStart < 2000) {
                     Disconnect();
                     System.Threading.Tasks.Task.Delay(1000).ContinueWith(delegate (System.Threading.Tasks.Task t) { ConnectAndReTry(); });
                 }
@@ -326,6 +332,8 @@ namespace XamaCurvea.Droid {
                     bytesread = btSocket.InputStream.Read(inputBytes, 0, inputBytes.Length);
                 }
                 catch {
+                    // A read ended by Disconnect closing the socket ends the loop, with no reconnect.
+                    if (!doRead) break;
                     Disconnect();
                     System.Threading.Tasks.Task.Delay(1000).ContinueWith(delegate (System.Threading.Tasks.Task t) { ConnectAndReTry(); });
                     bytesread = 0;

@@ -77,12 +77,12 @@ namespace Android.Hardware.Usb
         public bool ClaimInterface(UsbInterface usbInterface, bool force) => true;
 
         /// <summary>
-        /// A whole report from the device, 0 when none came in time, -1 once it is unplugged.
+        /// A whole report from the device; -1 when none came in time, and at once when it is unplugged.
         /// </summary>
         public int BulkTransfer(UsbEndpoint endpoint, byte[] buffer, int length, int timeout)
         {
             if (tymp.Unplugged) return -1;
-            if (!reports.TryTake(out var report, timeout)) return 0;
+            if (!reports.TryTake(out var report, timeout)) return -1;
             var count = Math.Min(length, report.Length);
             Array.Copy(report, buffer, count);
             return count;
@@ -115,6 +115,8 @@ namespace Android.Hardware.Usb
         }
 
         public bool Queue(Java.Nio.ByteBuffer buffer, int length) => Queue(buffer);
+
+        public void Close() => connection = null;
     }
 }
 
