@@ -63,6 +63,9 @@ namespace Dorvera.CommunicationLayer {
         }
 
         public bool Connect() {
+            // Disconnect removes the device list handler; it is added here again, once.
+            connectedDevices.Changed -= onDeviceListChanged;
+            connectedDevices.Changed += onDeviceListChanged;
             onDeviceListChanged(null, null);
             
             return IsDeviceConnected;
@@ -73,6 +76,7 @@ namespace Dorvera.CommunicationLayer {
         }
 
         public void Disconnect() {
+            connectedDevices.Changed -= onDeviceListChanged;
             if (hidStream != null)
                 hidStream.Dispose();
         }
@@ -107,11 +111,11 @@ namespace Dorvera.CommunicationLayer {
             // Events stay off while waiting so the placeholder status never reaches subscribers.
             evokeEvents = false; // hide fake status messages
 
+            // set dummy status
+            status = 0xAFFE;
             SendCommand(105);
 
             var giveupTime = DateTime.Now.AddSeconds(3);
-            // set dummy status
-            status = 0xAFFE;
             // 79 is the ready status; gives up after 3 seconds and returns false.
             while (status != 79 && DateTime.Now < giveupTime)
             {
@@ -137,14 +141,14 @@ namespace Dorvera.CommunicationLayer {
                 }, null);
         }
 
-        bool processingDeviceList = false;
+        int processingDeviceList = 0;
         private void onDeviceListChanged(object sender, HidSharp.DeviceListChangedEventArgs args) {
-            // Retries every second until driver installation ends and no other scan is running.
-            if (connectedDevices.AreDriversBeingInstalled || processingDeviceList) {
+            // Retries every second until driver installation ends and no other scan is running;
+            // the flag is taken atomically, so two threads cannot scan at once.
+            if (connectedDevices.AreDriversBeingInstalled || Interlocked.CompareExchange(ref processingDeviceList, 1, 0) != 0) {
                 Task.Delay(1000).ContinueWith(t => onDeviceListChanged(null, null));
                 return;
             }
-            processingDeviceList = true;
             var hidDeviceList = connectedDevices.GetHidDevices(vid, pid).ToList();
             if(pid2 != 0) {
                 hidDeviceList.AddRange(connectedDevices.GetHidDevices(vid, pid2));
@@ -155,6 +159,8 @@ namespace Dorvera.CommunicationLayer {
                 if (!IsDeviceConnected) { 
                     device = hidDeviceList[0];
                     inputReportBuffer = new byte[device.GetMaxInputReportLength()];
+                    // The stream of a lost device is released before a new one is opened.
+                    hidStream?.Dispose();
                     if (device.TryOpen(out hidStream)) {
                         // The output report length includes the report id byte, hence the minus
                         // one.
@@ -173,7 +179,7 @@ namespace Dorvera.CommunicationLayer {
                     }
                 }
             }
-            processingDeviceList = false;
+            processingDeviceList = 0;
         }
 
         public byte[] WaitForReport(int timeout) {

@@ -40,6 +40,10 @@ namespace Dorvera.CommunicationLayer {
         public void Disconnect() {
             runMonitor = false;
             runScanner = false;
+            // Releases the button and the device list handler; Setup adds the handler again.
+            if (connectedDevices != null) connectedDevices.Changed -= ConnectedDevices_Changed;
+            patientButtonStream?.Close();
+            patientButtonStream = null;
         }
 
         int scannerAttempts;
@@ -92,7 +96,7 @@ namespace Dorvera.CommunicationLayer {
                         finally {
                             // Only ports not taken as the button are closed; the chosen stream
                             // stays open for Monitor.
-                            if (patientButtonStream == null)
+                            if (patientButtonStream != serialStream)
                                 serialStream.Close();
                         }
                     }
@@ -146,7 +150,7 @@ namespace Dorvera.CommunicationLayer {
                     // device change rescans.
                     Console.WriteLine("Lost patient button");
                     runMonitor = false;
-                    patientButtonStream.Close();
+                    patientButtonStream?.Close();
                     patientButtonStream = null;
                     if (sc != null)
                         sc.Post(o => {
