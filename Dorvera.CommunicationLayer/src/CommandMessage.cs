@@ -59,8 +59,7 @@ namespace Dorvera.CommunicationLayer
         public CommandMessage(byte command, byte parameter)
             : this(command)
         {
-            var par = new byte[] { parameter };
-            Parameters = par;
+            Parameters = new byte[] { parameter };
         }
 
         /// <summary>
@@ -71,14 +70,13 @@ namespace Dorvera.CommunicationLayer
 
         public byte[] GetTtMessageData() {
             var paramArrayLength = Parameters == null ? 0 : Parameters.Length;
-            // Local size hides the field: 'T', length byte, command, parameters, 't'. Two
-            // parameters give 6 bytes.
-            var REPORT_BUF_SIZE = paramArrayLength + 4;
-            var messageData = new byte[REPORT_BUF_SIZE];
+            // 'T', length byte, command, parameters, 't'. Two parameters give 6 bytes.
+            var messageSize = paramArrayLength + 4;
+            var messageData = new byte[messageSize];
             messageData[0] = 0x54; // T
-            messageData[1] = (byte)REPORT_BUF_SIZE;
+            messageData[1] = (byte)messageSize;
             messageData[2] = Command;
-            messageData[REPORT_BUF_SIZE - 1] = 0x74; // t
+            messageData[messageSize - 1] = 0x74; // t
             if (Parameters != null) {
                 Array.Copy(Parameters, 0, messageData, 3, Parameters.Length);
             }

@@ -49,16 +49,16 @@ namespace Dorvera.CommunicationLayer
         public const byte DTA_TEOAE = (byte)'E';    // 0x45
         public const byte DTA_DPOAE = (byte)'O';    // 0x4F
         // Audiometry
-        public const byte DTA_AUDIOMETRY = (byte)0xC0;
+        public const byte DTA_AUDIOMETRY = 0xC0;
         //---------------
         //------TYMP BOOTLOADER-------
-        public const byte TYMP_ENTER_BOOTLOADER = (byte)0xB0; // 176d               
-        public const byte TYMP_SET_SERIAL = (byte)0xB1;           // (byte)177d   
-        public const byte TYMP_CALIBRATE_PRESSURE = (byte)0xB2; // (byte)178d
-        public const byte TYMP_SET_PID = (byte)0xB3;     // (byte)179d
-        public const byte TYMP_TEST_PID = (byte)0xB4;     // (byte)180d
-        public const byte TYMP_JUMP = (byte)0xBD;       //189d
-        public const byte TYMP_SET_MOTORVOLTAGE = (byte)0xBE; // (byte)190d
+        public const byte TYMP_ENTER_BOOTLOADER = 0xB0; // 176d               
+        public const byte TYMP_SET_SERIAL = 0xB1;           // 177d   
+        public const byte TYMP_CALIBRATE_PRESSURE = 0xB2; // 178d
+        public const byte TYMP_SET_PID = 0xB3;     // 179d
+        public const byte TYMP_TEST_PID = 0xB4;     // 180d
+        public const byte TYMP_JUMP = 0xBD;       //189d
+        public const byte TYMP_SET_MOTORVOLTAGE = 0xBE; // 190d
         //UDL support: (Update Device Logic)
         public const byte TYMP_FW_UPDATE_START = 0xF0;
         public const byte TYMP_FW_UPDATE_DATA = 0xF1;
@@ -67,21 +67,21 @@ namespace Dorvera.CommunicationLayer
         #region TYMP2OAE
         //---------------
         // Ear-Probe OAE generator:
-        public const byte TEOAE_START = (byte)0xA0;   // 160d
-        public const byte DPOAE_START = (byte)0xA1;   // 161d
-        public const byte OAE_STOP = (byte)0xA2;   // 162d
+        public const byte TEOAE_START = 0xA0;   // 160d
+        public const byte DPOAE_START = 0xA1;   // 161d
+        public const byte OAE_STOP = 0xA2;   // 162d
         #endregion
 
 	    #region AudioDevice
 
-		public const byte AUDIO_SET_TONE = (byte)0xAA;     // 170d is used in Audio
-		public const byte AUDIO_CAL_TONE = (byte)0xAC;     // 172d 
-		public const byte GET_RAW_EEPROM = (byte)0xDA;     // 218d 
-		public const byte SET_RAW_EEPROM = (byte)0xDB;     // 219d 
+		public const byte AUDIO_SET_TONE = 0xAA;     // 170d is used in Audio
+		public const byte AUDIO_CAL_TONE = 0xAC;     // 172d 
+		public const byte GET_RAW_EEPROM = 0xDA;     // 218d 
+		public const byte SET_RAW_EEPROM = 0xDB;     // 219d 
 		/// <summary>
 		/// Used for builds above 861 with a Date16 payload of two bytes.
 		/// </summary>
-		public const byte SET_NEXT_CAL_DATE = (byte)0xDC; //220d
+		public const byte SET_NEXT_CAL_DATE = 0xDC; //220d
 
 	    #endregion
     }

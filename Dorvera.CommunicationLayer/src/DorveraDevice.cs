@@ -38,7 +38,7 @@ namespace Dorvera.CommunicationLayer {
         private bool evokeEvents;
         private SynchronizationContext sc;
 
-        public DorveraDevice() : this(1155, 41652) { } // 0x0483 and 0xa2b4
+        public DorveraDevice() : this(IDs.USB_VID, IDs.PID_TYMP) { }
         public DorveraDevice(int vid, int pid) : this(vid, pid, 0) { }
 
         public DorveraDevice(int vendorId, int productId, int productId2 = 0) {
@@ -113,17 +113,17 @@ namespace Dorvera.CommunicationLayer {
 
             // set dummy status
             status = 0xAFFE;
-            SendCommand(105);
+            SendCommand(Commands.TYMP_PUMP_INIT);
 
             var giveupTime = DateTime.Now.AddSeconds(3);
-            // 79 is the ready status; gives up after 3 seconds and returns false.
-            while (status != 79 && DateTime.Now < giveupTime)
+            // Gives up after 3 seconds and returns false.
+            while (status != (int)PumpState.TYMP_STAT_INIT_OK && DateTime.Now < giveupTime)
             {
                 Thread.Sleep(1);
             }
 
             evokeEvents = origEvokeEvents;
-            return status == 79;
+            return status == (int)PumpState.TYMP_STAT_INIT_OK;
         }
 
         private void onStart(object sender, EventArgs args) {
@@ -219,9 +219,9 @@ namespace Dorvera.CommunicationLayer {
         private void ParseHID(byte[] data) {
             // Byte 1 is the report type; unknown types are dropped silently.
             switch (data[1]) {
-                case 83:
-                case 115:
-                    // 83 ('S') carries 32-bit probe values, 115 ('s') 16-bit ones; TympHIDReport
+                case Commands.TYMP_DTA_STATUS:
+                case Commands.TYMP_DTA_STATUS16:
+                    // 'S' carries 32-bit probe values, 's' 16-bit ones; TympHIDReport
                     // decodes both.
                     var report = new TympHIDReport(data);
                     if (status == 0xAFFE) {
@@ -237,7 +237,7 @@ namespace Dorvera.CommunicationLayer {
                         }
                     }
                     break;
-                case 67:
+                case Commands.TYMP_DTA_CONFREPORT:
                     var confreport = new HIDReportConfig(data);
                     if (evokeEvents) {
                         sc.Post(o => {
@@ -246,8 +246,8 @@ namespace Dorvera.CommunicationLayer {
                         }, null);
                     }
                     break;
-                case 77:
-                case 84:
+                case Commands.TYMP_DTA_MAXLEVEL:
+                case Commands.TYMP_DTA_CALTAB:
                     var calreport = new HIDReportCaltab(data);
                     if (evokeEvents) {
                         sc.Post(o => {
@@ -256,7 +256,7 @@ namespace Dorvera.CommunicationLayer {
                         }, null);
                     }
                     break;
-                case 69:
+                case Commands.DTA_TEOAE:
                     var tereport = new TeoaeHIDReport(data);
                     if (evokeEvents) {
                         sc.Post(o => {
@@ -265,7 +265,7 @@ namespace Dorvera.CommunicationLayer {
                         }, null);
                     }
                     break;
-                case 79:
+                case Commands.DTA_DPOAE:
                     var dpreport = new DpoaeHIDReport(data);
                     if (evokeEvents) {
                         sc.Post(o => {
@@ -274,7 +274,7 @@ namespace Dorvera.CommunicationLayer {
                         }, null);
                     }
                     break;
-                case 192:
+                case Commands.DTA_AUDIOMETRY:
                     var audioreport = new AudioHIDReport(data);
                     if (evokeEvents) {
                         sc.Post(o => {

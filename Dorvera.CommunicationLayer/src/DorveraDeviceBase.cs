@@ -10,7 +10,7 @@ namespace Dorvera.CommunicationLayer {
             // Values are sent as little-endian 16-bit and truncated to that range.
             parameters.AddRange(System.BitConverter.GetBytes((short)pressure));
             parameters.AddRange(System.BitConverter.GetBytes((short)rate));
-            SendCommand(112, parameters);
+            SendCommand(Commands.TYMP_SET_PRESSURE, parameters);
         }
 
         public void sendTonegenCommand(int freq, bool mf, byte tc = 11, short clipval = 8192) {
@@ -20,15 +20,15 @@ namespace Dorvera.CommunicationLayer {
             parameters.Add(mfVal);
             parameters.Add(tc);
             parameters.AddRange(System.BitConverter.GetBytes((short)clipval));
-            SendCommand(110, parameters);
+            SendCommand(Commands.TYMP_SET_MULITFREQ_EX, parameters);
         }
 
         public void sendReflexToneCommand(short durationPulses, short level, short frequency) {
             var parameters = new List<byte>();
-            parameters.AddRange(System.BitConverter.GetBytes((short)frequency));
-            parameters.AddRange(System.BitConverter.GetBytes((short)level));
-            parameters.AddRange(System.BitConverter.GetBytes((short)durationPulses));
-            SendCommand(116, parameters);
+            parameters.AddRange(System.BitConverter.GetBytes(frequency));
+            parameters.AddRange(System.BitConverter.GetBytes(level));
+            parameters.AddRange(System.BitConverter.GetBytes(durationPulses));
+            SendCommand(Commands.TYMP_SET_REFLEX_TONE, parameters);
         }
 
         public void sendReflexToneDurationCommand(int duration, int level, int frequency) {
@@ -43,9 +43,9 @@ namespace Dorvera.CommunicationLayer {
             parameters.AddRange(System.BitConverter.GetBytes((ushort)freq));
             parameters.AddRange(System.BitConverter.GetBytes((short)level));
             parameters.AddRange(System.BitConverter.GetBytes((short)0));
-            // Loads the tone with zero duration, then command 102 with parameter 1 follows.
-            SendCommand(116, parameters);
-            SendCommand(102, 1);
+            // Loads the tone with zero duration, then enables the tone generator.
+            SendCommand(Commands.TYMP_SET_REFLEX_TONE, parameters);
+            SendCommand(Commands.TYMP_SET_TONEGEN_ENA, 1);
         }
 
         public void sendPIDGCommand(short p, short i, short d, byte gain, bool permanent) {
@@ -54,9 +54,10 @@ namespace Dorvera.CommunicationLayer {
             parameters.AddRange(System.BitConverter.GetBytes(i));
             parameters.AddRange(System.BitConverter.GetBytes(d));
             parameters.Add(gain);
-            // 179 stores the gains permanently, 180 applies them only until the next change.
+            // TYMP_SET_PID stores the gains permanently, TYMP_TEST_PID applies them only until the
+            // next change.
             SendCommand(
-                (byte)(permanent ? 179 : 180),
+                permanent ? Commands.TYMP_SET_PID : Commands.TYMP_TEST_PID,
                 parameters);
         }
 
@@ -64,7 +65,7 @@ namespace Dorvera.CommunicationLayer {
             var parameters = new List<byte>();
             parameters.AddRange(System.BitConverter.GetBytes((short)mode));
             parameters.AddRange(System.BitConverter.GetBytes((ushort)extradata));
-            SendCommand(108, parameters);
+            SendCommand(Commands.TYMP_SET_LED, parameters);
         }
 
         public void SendCommand(byte command, IEnumerable<byte> payload) {

@@ -60,7 +60,7 @@ namespace Dorvera.CommunicationLayer
                     {
                         byte maxlevelsOffset = packed_table[i + 2];
                         // Quarter-dB steps above 60, so an offset of 10 gives 62.5.
-                        retval[frequency] = 60 + ((double)maxlevelsOffset / 4.0);
+                        retval[frequency] = 60 + (maxlevelsOffset / 4.0);
                     }
                 }
             }
@@ -79,7 +79,7 @@ namespace Dorvera.CommunicationLayer
                     {
                         byte maxlevelsOffset = packed_table[i + 2];
                         // Rounded down to a multiple of 5, so 62.5 gives 60 and 79.75 gives 75.
-                        retval[frequency] = 5*(int)Math.Floor((60 + ((double)maxlevelsOffset / 4.0))/5.0);
+                        retval[frequency] = 5*(int)Math.Floor((60 + (maxlevelsOffset / 4.0))/5.0);
                     }
                 }
             }

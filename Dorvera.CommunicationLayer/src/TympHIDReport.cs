@@ -14,8 +14,8 @@ namespace Dorvera.CommunicationLayer {
         public int rumble;
 
         public TympHIDReport(byte[] rawdata) {
-            // Type 83 carries four 32-bit complex pairs; other types carry eight 16-bit pairs.
-            bool header = rawdata[1] == 83;
+            // Type 'S' carries four 32-bit complex pairs; other types carry eight 16-bit pairs.
+            bool header = rawdata[1] == Commands.TYMP_DTA_STATUS;
 
             status = rawdata[2];
             reflex_on = rawdata[3] != 0;

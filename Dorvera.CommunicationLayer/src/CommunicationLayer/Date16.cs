@@ -35,13 +35,13 @@ namespace CommunicationLayer
             if (dosYear > 0x7F)
                 throw new ArgumentOutOfRangeException("Cannot represent the year.");
 
-            UInt32 dosTime = 0;
-            dosTime |= dosDay;
-            dosTime |= (dosMonth << 5);
+            UInt32 dosDate = 0;
+            dosDate |= dosDay;
+            dosDate |= (dosMonth << 5);
             // Example: 15 March 2024 packs as 15 | (3 << 5) | (44 << 9) = 0x586F.
-            dosTime |= (dosYear << 9);
+            dosDate |= (dosYear << 9);
 
-            return (UInt16)(dosTime);
+            return (UInt16)(dosDate);
         }
 
         /// <summary>
