@@ -172,9 +172,6 @@ namespace XamaCurvea.Droid {
             return false;
         }
         public bool ConnectUSB() {
-            int VENDORID = 0x483;
-            int PRODUCTID = 0xa2b4;
-
             UsbManager um;
 
             UsbDevice device = null;
@@ -182,7 +179,7 @@ namespace XamaCurvea.Droid {
             IDictionary<string, UsbDevice> deviceList = um.DeviceList;
             foreach (string key in deviceList.Keys) {
                 Console.WriteLine("device attached vid {0} pid {1}", deviceList[key].VendorId, deviceList[key].ProductId);
-                if (deviceList[key].VendorId == VENDORID && deviceList[key].ProductId == PRODUCTID) {
+                if (deviceList[key].VendorId == IDs.USB_VID && deviceList[key].ProductId == IDs.PID_TYMP) {
                     device = deviceList[key];
                     break;
                 }
@@ -209,7 +206,7 @@ namespace XamaCurvea.Droid {
                         if (endpoint.Type == UsbAddressing.XferBulk) {
                             if (endpoint.Direction == UsbAddressing.In) {
                                 InputEndpoint = endpoint;
-                                bool s = deviceConnection.ClaimInterface(iface, true);
+                                deviceConnection.ClaimInterface(iface, true);
                                 Console.WriteLine(string.Format("got IN ep with j={0} i={1}", j, i));
 
 
@@ -229,7 +226,7 @@ namespace XamaCurvea.Droid {
                     }
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
                 return false;
             }
             // Returns true even if no bulk endpoints were found; then OutputEndpoint stays null
@@ -241,13 +238,13 @@ namespace XamaCurvea.Droid {
         public bool initPump() {
             evokeEvents = false; // dont pass events to outside world
             status = 45054;
-            SendCommand((byte)105);
+            SendCommand(Commands.TYMP_PUMP_INIT);
             DateTime dt = DateTime.Now.AddSeconds(3);
-            while (status != 79 && DateTime.Now < dt) {
+            while (status != (int)PumpState.TYMP_STAT_INIT_OK && DateTime.Now < dt) {
                 System.Threading.Thread.Sleep(1);
             }
             evokeEvents = true;
-            return status == 79;
+            return status == (int)PumpState.TYMP_STAT_INIT_OK;
         }
 
         public override void SendMessage(CommandMessage message) {
@@ -259,14 +256,14 @@ namespace XamaCurvea.Droid {
                 // connection at the same time.
                 usbSemaphore.WaitOne();
                 UsbRequest rq = new UsbRequest();
-                bool r = rq.Initialize(deviceConnection,OutputEndpoint);
+                rq.Initialize(deviceConnection,OutputEndpoint);
                 // API 26 and later take the buffer length from the ByteBuffer; older levels need
                 // it passed explicitly.
-                if (((int)Build.VERSION.SdkInt)>= 26) {
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O) {
                     
-                    r = rq.Queue(bb);
+                    rq.Queue(bb);
                 } else {
-                    r = rq.Queue(bb, bytes.Length);
+                    rq.Queue(bb, bytes.Length);
                 }
 
                 deviceConnection.RequestWait();
@@ -320,7 +317,7 @@ namespace XamaCurvea.Droid {
             byte[] message = new byte[49];
             int msgindex = 0;
             int bytesread;
-            int komasyncNokCnt = 0;
+            int startSyncCount = 0;
             int acks = 0;
             int roundtrip = 0;
             int nokcount = 0;
@@ -343,11 +340,11 @@ namespace XamaCurvea.Droid {
                 // any partial message so the packet realigns.
                 if (bytesread == 49 && inputBytes[0] == 2 && inputBytes[1] == 'S') {
                     msgindex = 0;
-                    komasyncNokCnt++;
+                    startSyncCount++;
                 }
                 // Logged every 100 reads; counter is already incremented here, so the percentage
                 // never divides by zero.
-                if (counter++ % 100 == 0) Console.WriteLine(string.Format("############ stats: acks={0}, rep={1}, err={2}, startsync={3}", acks, roundtrip, nokcount, (100*komasyncNokCnt/counter)));
+                if (counter++ % 100 == 0) Console.WriteLine(string.Format("############ stats: acks={0}, rep={1}, err={2}, startsync={3}", acks, roundtrip, nokcount, (100*startSyncCount/counter)));
 
                 for (int i = 0; i < bytesread; i++) {
                     message[msgindex++] = inputBytes[i];

@@ -22,24 +22,24 @@ namespace XamaCurvea.Droid
         {
             File file = new File(filePath);
             file.SetReadable(true);
-            var mcontext = Xamarin.Forms.Forms.Context;
-            var uri = FileProvider.GetUriForFile(mcontext, "com.quarevel.provider", file);
+            var context = Xamarin.Forms.Forms.Context;
+            var uri = FileProvider.GetUriForFile(context, "com.quarevel.provider", file);
 
             
-            Intent intenttt = new Intent(Intent.ActionView);
-            intenttt.SetDataAndType(uri, "application/pdf");
+            Intent intent = new Intent(Intent.ActionView);
+            intent.SetDataAndType(uri, "application/pdf");
             // Read permission is granted on the URI so the viewer can open the file from this
             // app's storage.
-            intenttt.SetFlags(ActivityFlags.NewDocument | ActivityFlags.NewTask | ActivityFlags.GrantReadUriPermission);
+            intent.SetFlags(ActivityFlags.NewDocument | ActivityFlags.NewTask | ActivityFlags.GrantReadUriPermission);
            
             try
             {
-                mcontext.StartActivity(intenttt);
+                context.StartActivity(intent);
             }
-            catch (Exception e) 
+            catch (Exception)
             {
                 // Reached when no installed app handles PDFs.
-                Toast.MakeText(mcontext, "No Application Available to View PDF", ToastLength.Short).Show();
+                Toast.MakeText(context, "No Application Available to View PDF", ToastLength.Short).Show();
             }
         }
     }

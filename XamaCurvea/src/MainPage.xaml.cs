@@ -14,7 +14,7 @@ namespace XamaCurvea
         private Curvea.MainBrain brain;
 
         List<earSelItem> earSelItems;
-        int tcIndex = 0;
+        int sidebarTabIndex = 0;
 
         public MainPage()
         {
@@ -173,10 +173,10 @@ namespace XamaCurvea
         {
             // Acts only on a real change of tab. Tab 0 ends calibration, and any other tab
             // prepares it.
-            if (SidebarTab.SelectedTabIndex != tcIndex)
+            if (SidebarTab.SelectedTabIndex != sidebarTabIndex)
             {
-                tcIndex = SidebarTab.SelectedTabIndex;
-                if (tcIndex == 0)
+                sidebarTabIndex = SidebarTab.SelectedTabIndex;
+                if (sidebarTabIndex == 0)
                     brain.EndCalibrate();
                 else
                     brain.PrepareCalibrate();
